@@ -23,7 +23,6 @@ using DevExpress.UserSkins;
 using System.Threading;
 
 using L2.GeneralFunctionLibrary.Fix;
-using L2.GeneralFunctionLibrary.Alert;
 using L2.Business.Positions;
 using L2.Business.AccountManagement.Coordination;
 using L2.CommonControls.BetInput.AccountManagement.Persistance;
@@ -43,7 +42,6 @@ using L2.Business.BusinessServiceManager;
 using L2.GeneralFunctionLibrary.Delegates;
 using L2.GeneralFunctionLibrary.ComponentInterfaces;
 using L2.Business.InstrumentDefinition.InstrumentTypes;
-using L2.GeneralFunctionLibrary.Rounding;
 
 namespace L2DotNetLauncher
 {
@@ -96,6 +94,7 @@ namespace L2DotNetLauncher
 				Application.Run();
 			});
 			_tbThread.SetApartmentState(ApartmentState.STA);
+			_tbThread.IsBackground = true;
 			_tbThread.Name = "GUI TB";
 			_tbThread.Start();
 			bool fm = false;
