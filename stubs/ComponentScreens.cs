@@ -8,6 +8,7 @@ using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
 using L2.Business;
+using L2.GeneralFunctionLibrary.ComponentDatabase;
 using L2.GeneralFunctionLibrary.ComponentInterfaces;
 using L2.GeneralFunctionLibrary.ConfigDatabase;
 using L2.GeneralFunctionLibrary.Interfaces;
@@ -214,10 +215,11 @@ namespace L2.Stubs
 			Logger.Log(LogLevel.INFO, "Toolbar told of the application's shutdown");
 		}
 
-		// Closing the toolbar shuts the application down.
+		// Closing the toolbar while it is on the launcher's books (not closed by the launcher) shuts the application down.
 		protected override void OnFormClosed(FormClosedEventArgs e)
 		{
-			L2Application.GetCommands().Action("Shutdown", null);
+			if (ComponentEntryDB.Instance.FindExecutingComponent(this) != null)
+				L2Application.GetCommands().Action("Shutdown", null);
 			base.OnFormClosed(e);
 		}
 	}

@@ -52,7 +52,8 @@ namespace L2.GeneralFunctionLibrary.Logger
 				Console.WriteLine(line);
 				try
 				{
-					File.AppendAllText(LogFile, line + Environment.NewLine);
+					using (var log = new StreamWriter(new FileStream(LogFile, FileMode.Append, FileAccess.Write, FileShare.ReadWrite)))
+						log.WriteLine(line);
 				}
 				catch (IOException)
 				{

@@ -2,33 +2,54 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
+using L2.Business;
 using L2.GeneralFunctionLibrary.ComponentDatabase;
+using L2.GeneralFunctionLibrary.ConfigDatabase;
 using L2.GeneralFunctionLibrary.Launcher;
+using L2.GeneralFunctionLibrary.Layout;
 using L2.Stubs;
-using L2DotNetLauncher;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace L2DotNetLauncher.Tests
 {
-	// Starts the program as its start does, on its own GUI thread, with the user's files in a new folder.
-	public class LauncherFixture
+	// Starts the program as its start does, on a GUI thread of its own, with the user's files in a new folder.
+	public class LauncherFixture : MarshalByRefObject
 	{
-		public LauncherFixture()
+		private Thread _main;
+
+		public LauncherFixture() : this(NewFolder())
 		{
-			Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", NewFolder());
-			MainThread = new Thread(Program.Main);
-			MainThread.SetApartmentState(ApartmentState.STA);
-			MainThread.Start();
-			WaitFor(() => Screens("POSITIONS").Any());
 		}
 
-		public Thread MainThread { get; }
+		internal LauncherFixture(string userFolder)
+		{
+			Start(userFolder);
+		}
+
 		public DotNetLauncher Launcher => (DotNetLauncher)L2Application.Provider;
 		public ToolbarScreen Toolbar => (ToolbarScreen)Screens("MAIN_WINDOW").Single();
+
+		private void Start(string userFolder)
+		{
+			Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", userFolder);
+			_main = new Thread(Program.Main);
+			_main.SetApartmentState(ApartmentState.STA);
+			_main.Start();
+			WaitFor(() => IndicesManager.IndicesDownloadedEventRaised);
+		}
+
+		// A start in an application domain of its own starts the program afresh, as the next start would.
+		public static LauncherFixture NextStart(string userFolder)
+		{
+			AppDomain domain = AppDomain.CreateDomain("start " + Guid.NewGuid(), null, AppDomain.CurrentDomain.SetupInformation);
+			return (LauncherFixture)domain.CreateInstanceAndUnwrap(typeof(LauncherFixture).Assembly.FullName,
+				typeof(LauncherFixture).FullName, false, BindingFlags.Instance | BindingFlags.NonPublic, null, new object[] { userFolder }, null, null);
+		}
 
 		public static string NewFolder()
 		{
@@ -43,6 +64,27 @@ namespace L2DotNetLauncher.Tests
 			return entry == null ? new List<ComponentScreen>() : entry.Instances.Select(e => (ComponentScreen)e.Handle).ToList();
 		}
 
+		public string Windows()
+		{
+			return String.Join(";", ComponentEntryDB.Instance.GetAllExecutingComponents()
+				.Select(e => e.Type + ":" + e.LaunchDetails).OrderBy(s => s));
+		}
+
+		public string Layout(string name)
+		{
+			return String.Join(";", ConfigDatabaseLegacy.Instance.GetLayoutNodes(name)
+				.Select(n => n.WindowName + ":" + n.Parameters).OrderBy(s => s));
+		}
+
+		public bool Ended => _main.Join(10000);
+		public bool TradeBookStarted => L2.Business.TradeBook.TradeBook.Instance.Started;
+		public string UserFile(string name) => File.Exists(Path.Combine(ConfigDatabaseLegacy.UserFolder, name)) ? name : "no " + name;
+
+		public void CloseToolbar()
+		{
+			Toolbar.Invoke(new MethodInvoker(Toolbar.Close));
+		}
+
 		// Runs on the toolbar's thread, as the toolbar's Run button does.
 		public T OnUi<T>(Func<T> f)
 		{
@@ -52,6 +94,15 @@ namespace L2DotNetLauncher.Tests
 		public bool Run(string command, object parameter)
 		{
 			return OnUi(() => Launcher.Action(command, parameter));
+		}
+
+		// Closes the screens of that component, as their user would, runs the command and gives the screen it opened.
+		public ComponentScreen Opens(string id, string command, object parameter)
+		{
+			foreach (ComponentScreen screen in Screens(id))
+				screen.Invoke(new MethodInvoker(screen.Close));
+			Assert.True(Run(command, parameter));
+			return Screens(id).Single();
 		}
 
 		public static void WaitFor(Func<bool> condition)
