@@ -118,6 +118,23 @@ namespace L2.Stubs
 			_view.Text = ComponentType + Environment.NewLine + Describe(Parameter, Environment.NewLine);
 		}
 
+		// Win32 hands a change of a window to the thread that owns it; Mono's X11 driver does not, so the screen does.
+		protected override void SetVisibleCore(bool value)
+		{
+			if (InvokeRequired)
+				Invoke(new MethodInvoker(() => base.SetVisibleCore(value)));
+			else
+				base.SetVisibleCore(value);
+		}
+
+		protected override void SetBoundsCore(int x, int y, int width, int height, BoundsSpecified specified)
+		{
+			if (InvokeRequired)
+				Invoke(new MethodInvoker(() => base.SetBoundsCore(x, y, width, height, specified)));
+			else
+				base.SetBoundsCore(x, y, width, height, specified);
+		}
+
 		protected override void OnFormClosed(FormClosedEventArgs e)
 		{
 			base.OnFormClosed(e);
