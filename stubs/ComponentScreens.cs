@@ -138,7 +138,6 @@ namespace L2.Stubs
 		protected override void OnFormClosed(FormClosedEventArgs e)
 		{
 			base.OnFormClosed(e);
-			Hide();
 			PluginClosed?.Invoke(this, EventArgs.Empty);
 		}
 	}

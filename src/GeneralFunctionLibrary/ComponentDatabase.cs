@@ -44,9 +44,9 @@ namespace L2.GeneralFunctionLibrary.ComponentDatabase
 					AdditionalParameters = node.GetAttribute("AdditionalParameters"),
 					HasInstrumentAsParameters = node.GetAttribute("HasInstrumentAsParameters") == "true"
 				};
-				lock (_entries)
-					_entries[node.GetAttribute("ID")] = entry;
 				entry.Instances.Type = node.GetAttribute("ID");
+				lock (_entries)
+					_entries[entry.Instances.Type] = entry;
 			}
 		}
 
@@ -125,8 +125,12 @@ namespace L2.GeneralFunctionLibrary.ComponentDatabase
 
 		public void Add(string launchDetails, IL2DotNetLauncherPlugin plugin)
 		{
+			var entry = new ExecutingComponentEntry(plugin, Type) { LaunchDetails = launchDetails };
+			var form = plugin as Form;
+			if (form != null)
+				form.FormClosing += (sender, e) => entry.Closing = !e.Cancel;
 			lock (_list)
-				_list.Add(new ExecutingComponentEntry(plugin, Type) { LaunchDetails = launchDetails });
+				_list.Add(entry);
 		}
 
 		// Takes the entry off the books and closes its window when that is still open.
@@ -135,7 +139,7 @@ namespace L2.GeneralFunctionLibrary.ComponentDatabase
 			lock (_list)
 				_list.Remove(entry);
 			var form = entry.Handle as Form;
-			if (form != null && !form.IsDisposed && form.Visible)
+			if (form != null && !form.IsDisposed && !entry.Closing)
 			{
 				if (form.InvokeRequired)
 					form.Invoke(new MethodInvoker(form.Close));
@@ -167,5 +171,6 @@ namespace L2.GeneralFunctionLibrary.ComponentDatabase
 		public IL2DotNetLauncherPlugin Handle { get; }
 		public string Type { get; }
 		public string LaunchDetails { get; set; }
+		internal bool Closing { get; set; }
 	}
 }
