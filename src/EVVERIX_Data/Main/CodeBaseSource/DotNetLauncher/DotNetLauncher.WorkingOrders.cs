@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using L2.Business.OrderManager;
 using L2.Business.Positions;
 
