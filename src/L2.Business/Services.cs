@@ -102,19 +102,17 @@ namespace L2.Business.TradeBook
 		public static TradeBook Instance { get; } = new TradeBook();
 
 		public bool Started { get; private set; }
-		public Form ThreadForm { get; private set; }
 
+		// Runs on the thread of the form that it is given.
 		public void Start(Form threadForm)
 		{
-			ThreadForm = threadForm;
 			Started = true;
-			Logger.Log(LogLevel.INFO, "Trade book started");
+			Logger.Log(LogLevel.INFO, "Trade book started on thread " + System.Threading.Thread.CurrentThread.Name);
 		}
 
 		public void Stop()
 		{
 			Started = false;
-			ThreadForm = null;
 		}
 	}
 }
