@@ -119,20 +119,22 @@ namespace L2.Stubs
 		}
 
 		// Win32 hands a change of a window to the thread that owns it; Mono's X11 driver does not, so the screen does.
-		protected override void SetVisibleCore(bool value)
+		private void OnOwnThread(MethodInvoker change)
 		{
 			if (InvokeRequired)
-				Invoke(new MethodInvoker(() => base.SetVisibleCore(value)));
+				Invoke(change);
 			else
-				base.SetVisibleCore(value);
+				change();
+		}
+
+		protected override void SetVisibleCore(bool value)
+		{
+			OnOwnThread(() => base.SetVisibleCore(value));
 		}
 
 		protected override void SetBoundsCore(int x, int y, int width, int height, BoundsSpecified specified)
 		{
-			if (InvokeRequired)
-				Invoke(new MethodInvoker(() => base.SetBoundsCore(x, y, width, height, specified)));
-			else
-				base.SetBoundsCore(x, y, width, height, specified);
+			OnOwnThread(() => base.SetBoundsCore(x, y, width, height, specified));
 		}
 
 		protected override void OnFormClosed(FormClosedEventArgs e)
@@ -207,7 +209,6 @@ namespace L2.Stubs
 				foreach (KeyValuePair<string, HistoryList> list in _histories)
 					foreach (HistoryItem item in list.Value)
 						lines.Add(String.Join("\t", list.Key, item.Symbol, item.SymbolSfx, item.ShortName));
-			Directory.CreateDirectory(ConfigDatabaseLegacy.UserFolder);
 			File.WriteAllLines(LayoutFile(name), lines);
 		}
 

@@ -36,7 +36,7 @@ namespace L2.GeneralFunctionLibrary.ComponentDatabase
 			{
 				Assembly assembly = Assembly.LoadFrom(Path.Combine(folder, node.GetAttribute("Assembly")));
 				int max;
-				var entry = new ComponentEntry(assembly.GetType(node.GetAttribute("Class"), true),
+				var entry = new ComponentEntry(node.GetAttribute("ID"), assembly.GetType(node.GetAttribute("Class"), true),
 					int.TryParse(node.GetAttribute("MaxInstances"), out max) ? max : int.MaxValue)
 				{
 					IsSingleton = node.GetAttribute("IsSingleton") == "true",
@@ -44,7 +44,6 @@ namespace L2.GeneralFunctionLibrary.ComponentDatabase
 					AdditionalParameters = node.GetAttribute("AdditionalParameters"),
 					HasInstrumentAsParameters = node.GetAttribute("HasInstrumentAsParameters") == "true"
 				};
-				entry.Instances.Type = node.GetAttribute("ID");
 				lock (_entries)
 					_entries[entry.Instances.Type] = entry;
 			}
@@ -75,13 +74,14 @@ namespace L2.GeneralFunctionLibrary.ComponentDatabase
 	{
 		private readonly Type _type;
 
-		public ComponentEntry(Type type, int maxInstances)
+		public ComponentEntry(string id, Type type, int maxInstances)
 		{
+			Instances = new ExecutingComponentList(id);
 			_type = type;
 			MaxInstances = OriginalMaxInstances = maxInstances;
 		}
 
-		public ExecutingComponentList Instances { get; } = new ExecutingComponentList();
+		public ExecutingComponentList Instances { get; }
 		public int MaxInstances { get; set; }
 		public int OriginalMaxInstances { get; }
 		public bool CanAddInstance => Instances.Count < MaxInstances;
@@ -105,7 +105,12 @@ namespace L2.GeneralFunctionLibrary.ComponentDatabase
 	{
 		private readonly List<ExecutingComponentEntry> _list = new List<ExecutingComponentEntry>();
 
-		internal string Type { get; set; }
+		internal ExecutingComponentList(string type)
+		{
+			Type = type;
+		}
+
+		internal string Type { get; }
 
 		public int Count
 		{

@@ -36,8 +36,8 @@ namespace L2.GeneralFunctionLibrary.ConfigDatabase
 	// Keeps named layouts in a file of the user's, so that a layout saved in one run is read in the next.
 	public class ConfigDatabaseLegacy
 	{
-		public static readonly string UserFolder = Path.Combine(
-			Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "L2Dealer");
+		public static readonly string UserFolder = Directory.CreateDirectory(Path.Combine(
+			Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "L2Dealer")).FullName;
 		private static readonly string LayoutFile = Path.Combine(UserFolder, "Layouts.xml");
 		private readonly object _syncRoot = new object();
 
@@ -90,7 +90,6 @@ namespace L2.GeneralFunctionLibrary.ConfigDatabase
 					layout.AppendChild(w);
 				}
 				doc.DocumentElement.AppendChild(layout);
-				Directory.CreateDirectory(UserFolder);
 				doc.Save(LayoutFile);
 			}
 		}

@@ -52,7 +52,6 @@ namespace L2.GeneralFunctionLibrary.Utilities
 		{
 			if (File.Exists(Marker))
 				Logger.Logger.Log(LogLevel.WARN, "The last run did not shut down cleanly (started " + File.ReadAllText(Marker) + ")");
-			Directory.CreateDirectory(ConfigDatabaseLegacy.UserFolder);
 			File.WriteAllText(Marker, DateTime.Now.ToString("u"));
 		}
 

@@ -176,7 +176,6 @@ namespace L2.CommonControls.BetInput.AccountManagement.Persistance
 
 		public void SaveUsedAccounts()
 		{
-			Directory.CreateDirectory(ConfigDatabaseLegacy.UserFolder);
 			File.WriteAllLines(AccountsFile, _coordinator.UsedAccounts);
 		}
 	}

@@ -216,7 +216,7 @@ namespace L2DotNetLauncher.Tests
 		public void ScreenForTheSameDataIsBroughtForwardAndToldOfANewerVersion()
 		{
 			// The first running screen for the instrument is told: leave only the one that the test opens.
-			LauncherFixture.Screens("DMADealTicket").ForEach(s => s.Invoke(new MethodInvoker(s.Close)));
+			LauncherFixture.CloseAll("DMADealTicket");
 			_app.Opens("EquitiesForm", "L2Screen", "VOD.L");
 			Assert.True(_app.Run("L2Screen", "VOD.L"));
 			Assert.Single(LauncherFixture.Screens("EquitiesForm"));

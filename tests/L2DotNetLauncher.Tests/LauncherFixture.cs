@@ -96,11 +96,17 @@ namespace L2DotNetLauncher.Tests
 			return OnUi(() => Launcher.Action(command, parameter));
 		}
 
-		// Closes the screens of that component, as their user would, runs the command and gives the screen it opened.
-		public ComponentScreen Opens(string id, string command, object parameter)
+		// Closes the screens of that component, as their user would.
+		public static void CloseAll(string id)
 		{
 			foreach (ComponentScreen screen in Screens(id))
 				screen.Invoke(new MethodInvoker(screen.Close));
+		}
+
+		// Closes the screens of that component, runs the command and gives the screen it opened.
+		public ComponentScreen Opens(string id, string command, object parameter)
+		{
+			CloseAll(id);
 			Assert.True(Run(command, parameter));
 			return Screens(id).Single();
 		}

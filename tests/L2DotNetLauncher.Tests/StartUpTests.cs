@@ -33,7 +33,7 @@ namespace L2DotNetLauncher.Tests
 		{
 			var boxes = _app.Toolbar.Controls[1].Controls.OfType<TextBox>().ToList();
 			var run = _app.Toolbar.Controls[1].Controls.OfType<Button>().Single();
-			LauncherFixture.Screens("FX_NEW").ForEach(s => s.Invoke(new MethodInvoker(s.Close)));
+			LauncherFixture.CloseAll("FX_NEW");
 			_app.OnUi(() =>
 			{
 				boxes[0].Text = "L2Screen";
