@@ -102,11 +102,11 @@ namespace L2DotNetLauncher
         }
         private string GetDataIDOfLinkedIEControlFromSymbol(string symbol, string dataID)
         {
-            if (m_attachedTickChartForms.ContainsKey(symbol + NEWS_KEY))
+            if (dataID.Contains(NEWS_KEY) && m_attachedTickChartForms.ContainsKey(symbol + NEWS_KEY))
             {
                 return m_attachedTickChartForms[symbol + NEWS_KEY];
             }
-            else if (m_attachedTickChartForms.ContainsKey(symbol + TICKCHART_KEY))
+            else if (!dataID.Contains(NEWS_KEY) && m_attachedTickChartForms.ContainsKey(symbol + TICKCHART_KEY))
             {
                 return m_attachedTickChartForms[symbol + TICKCHART_KEY];
             }

@@ -114,6 +114,14 @@ namespace L2DotNetLauncher.Tests
 			_app.Launcher.UpdateComponentLaunchDetails("EquitiesForm", "VOD.L", "BARC.L");
 			Assert.Contains("<SYMBOL>BARC</SYMBOL>", chart.DataID);
 			Assert.Equal("BARC.L", ComponentEntryDB.Instance["EquitiesForm"].Instances.Single().LaunchDetails);
+
+			// Relinking the chart by its data ID, while its old symbol also has news, links the chart.
+			string news = "<DOC><TYPE>ReutersNews</TYPE><SYMBOL>BARC.L</SYMBOL></DOC>";
+			_app.OnUi(() => _app.Launcher.CreateComponent("CHROMIUM_CTRL", new object[] { news, "BARC.L", Point.Empty, "", Size.Empty }));
+			_app.OnUi(() => _app.Launcher.CreateComponent("CHROMIUM_CTRL", new object[] { chart.DataID, "VOD.L", Point.Empty, "BARC.L", Size.Empty }));
+			_app.Launcher.UpdateComponentLaunchDetails("EquitiesForm", "VOD.L", "VOD.L");
+			LauncherFixture.CloseAll("EquitiesForm");
+			Assert.Equal(news, LauncherFixture.Screens("CHROMIUM_CTRL").Single().DataID);
 		}
 
 		private class Options : IL2PluginConfig
