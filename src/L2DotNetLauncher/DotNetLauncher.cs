@@ -32,7 +32,6 @@ using L2.Business.AccountManagement;
 using L2.Messaging;
 
 using L2.GeneralFunctionLibrary.Layout;
-using L2.GeneralFunctionLibrary;
 using L2.GeneralFunctionLibrary.ComponentDatabase;
 using L2.GeneralFunctionLibrary.Launcher;
 using L2.GeneralFunctionLibrary.VersionHandler;
