@@ -165,11 +165,11 @@ namespace L2DotNetLauncher
 					return;
 				_doneInit = true;
 
-				AccountPersistance accountPersisstance = new AccountPersistance(BetInputIdentityCoordinator.Instance);
+				AccountPersistance accountPersistance = new AccountPersistance(BetInputIdentityCoordinator.Instance);
 				_parentForm.Invoke(new MethodInvoker(() =>
 				{
 					if (_userManager.HasFeature("BetInput"))
-						accountPersisstance.LoadUsedAccounts();
+						accountPersistance.LoadUsedAccounts();
 				}));
                 _parentForm.Invoke(new MethodInvoker(() =>
 				{
@@ -179,8 +179,7 @@ namespace L2DotNetLauncher
 					_pluginConfigOptions.AddConfigOption("LastSelectedVenue", "[PRIMARY]",
 						SelectedVenueUpdated);
 					InitialiseSingletons();
-					IL2PluginConfig thisLauncher = (IL2PluginConfig)this;
-					CentralConfigOptionRepository.Instance.RegisterPlugin(thisLauncher);
+					CentralConfigOptionRepository.Instance.RegisterPlugin(this);
 					_instruments = new InstrumentDefinition_Handler(
 						InstrumentDefinitionService.Instance);
 					LaunchToolbar();
@@ -498,12 +497,12 @@ namespace L2DotNetLauncher
         {
 			if (_parentForm.InvokeRequired)
 			{
-				object retstring = _parentForm.Invoke(
+				object result = _parentForm.Invoke(
 					new ReturnTwoParamsDelegate<string, string, bool>(SetFocusToExistingComponent)
 					, componentID
 					, dataID
 					);
-				return Convert.ToBoolean(retstring);
+				return Convert.ToBoolean(result);
 			}
 			else
 				return DotNetLauncherWindowDictionary.Instance.SetFocusToExistingComponent(componentID, dataID);
@@ -644,9 +643,9 @@ namespace L2DotNetLauncher
 					_isInShutdown = true;
 					CrashCheck.Instance.ShutDown();
 					L2.GeneralFunctionLibrary.Logger.Logger.Log(L2.GeneralFunctionLibrary.Logger.LogLevel.INFO, "Shutdown message received");
-					AccountPersistance accountPersisstance = new AccountPersistance(BetInputIdentityCoordinator.Instance);
+					AccountPersistance accountPersistance = new AccountPersistance(BetInputIdentityCoordinator.Instance);
 					if (_userManager.HasFeature("BetInput"))
-						accountPersisstance.SaveUsedAccounts();
+						accountPersistance.SaveUsedAccounts();
 					OnPluginsShutdown();
 					if (!_isInReset)
 					{
@@ -1285,9 +1284,7 @@ namespace L2DotNetLauncher
 						}
 						else
 						{
-							string componentID = "OTC_NEW";
-							object argument = instDefEx ?? (object)instDef;
-							CreateComponent(componentID, argument);
+							CreateComponent("OTC_NEW", instDefEx ?? (object)instDef);
 						}
 						
 						AddToL2HistoryList(instDef);
@@ -1460,15 +1457,14 @@ namespace L2DotNetLauncher
 		{
 			try
 			{
-				PositionDefinition wad;
-				wad = o as PositionDefinition;
-				if (wad != null)
+				PositionDefinition posDef = o as PositionDefinition;
+				if (posDef != null)
 				{
-					string strSymbol = L2.Business.SORLookupService.SORLookup.Instance.SymbolObjectToParentRIC(wad.Symbol, false);
+					string strSymbol = L2.Business.SORLookupService.SORLookup.Instance.SymbolObjectToParentRIC(posDef.Symbol, false);
 					message = String.Format("<DOC><TYPE>TickChart</TYPE><SYMBOL>{0}</SYMBOL><GROUP>{1}</GROUP><PERIOD>{2}</PERIOD><LOCALE>en_GB</LOCALE></DOC>",
 						strSymbol,
-						System.Security.SecurityElement.Escape(wad.Name),
-						wad.Period);
+						System.Security.SecurityElement.Escape(posDef.Name),
+						posDef.Period);
 				}
 				else
 				{
@@ -1619,24 +1615,24 @@ namespace L2DotNetLauncher
 			if (_userManager.IsBrightpoolUser)
 				return false;
 
-			string Symbol = o as string;
-			InstrumentDefinitionLSE Result = null;
+			string symbol = o as string;
+			InstrumentDefinitionLSE instDefLSE = null;
 			InstrumentDefinitionClass instDef;
-			if (Symbol != null)
+			if (symbol != null)
 			{
 				InstrumentDefinitionService idService = InstrumentDefinitionService.Instance;
-				idService.GetInstrument(Symbol, out instDef);
+				idService.GetInstrument(symbol, out instDef);
 				if (instDef != null && instDef.AltInstrument != null && instDef is InstrumentDefinitionOTC)
 				{
-					Result = instDef.AltInstrument as InstrumentDefinitionLSE;
-					if (Result != null && !String.IsNullOrEmpty(Result.Symbol))
-						Symbol = Result.Symbol;
+					instDefLSE = instDef.AltInstrument as InstrumentDefinitionLSE;
+					if (instDefLSE != null && !String.IsNullOrEmpty(instDefLSE.Symbol))
+						symbol = instDefLSE.Symbol;
 				}
 			}
 			string argument = "";
-			if (Symbol != null)
+			if (symbol != null)
 			{
-				argument = "<PARAMS><SYMBOL>" + Symbol + "</SYMBOL><SYMBOLSFX></SYMBOLSFX></PARAMS>";
+				argument = "<PARAMS><SYMBOL>" + symbol + "</SYMBOL><SYMBOLSFX></SYMBOLSFX></PARAMS>";
 			}
 
 			L2Application.CreateComponent("TIMESALES", argument);
@@ -1661,15 +1657,15 @@ namespace L2DotNetLauncher
 			else
 			{
 				InstrumentDefinitionClass instDef = L2.Business.SORLookupService.SORLookup.Instance.SymbolObjectToParentInstrument(o);
-				string Symbol = o as string;
+				string symbol = o as string;
 				if (instDef != null)
 				{
 					var instDefOTC = instDef as InstrumentDefinitionOTC;
 					L2Application.CreateComponent("ALERT_EDITNEW", "<Symbol>" + (instDefOTC != null ? instDefOTC.Symbol : instDef.Symbol) + "</Symbol>");
 				}
-				else if (Symbol != null)
+				else if (symbol != null)
 				{
-					L2Application.CreateComponent("ALERT_EDITNEW", "<Symbol>" + Symbol + "</Symbol>");
+					L2Application.CreateComponent("ALERT_EDITNEW", "<Symbol>" + symbol + "</Symbol>");
 				}
 				else
 				{
@@ -1720,21 +1716,19 @@ namespace L2DotNetLauncher
 				return false;
 
 			string command = "TRIGGER";
-			object oKey = o as string;
+			string strIndex = o as string;
 
-			if (oKey != null)
+			if (strIndex != null)
 			{
-				string strIndex = oKey as string;
 				CreateComponent(command, @"<Index>" + strIndex + @"</Index>");
 				return true;
 			}
 
-			object oXML = o as XmlDocument;
-			if (oXML != null)
+			XmlDocument xmlDoc = o as XmlDocument;
+			if (xmlDoc != null)
 			{
 				try
 				{
-					XmlDocument xmlDoc = oXML as XmlDocument;
 					CreateComponent(command, xmlDoc.OuterXml);
 					return true;
 
@@ -1755,21 +1749,19 @@ namespace L2DotNetLauncher
 
 			string command = "TICKER";
 
-			string oKey = o as string;
-			if (oKey != null)
+			string strIndex = o as string;
+			if (strIndex != null)
 			{
-				string strIndex = oKey as string;
 				CreateComponent(command, @"<ticker guid=""" + System.Guid.NewGuid().ToString() +
 					@""" index=""" + strIndex + @""" />");
 				return true;
 			}
 
-			var oXML = o as XmlDocument;
-			if (oXML != null)
+			XmlDocument xmlDoc = o as XmlDocument;
+			if (xmlDoc != null)
 			{
 				try
 				{
-					XmlDocument xmlDoc = oXML as XmlDocument;
 					CreateComponent(command, xmlDoc.OuterXml);
 					return true;
 				}
@@ -1904,21 +1896,21 @@ namespace L2DotNetLauncher
 			//This could be either an existing instrument or a hypothetical one. You should therefore be careful about what levels of instHistory you add
 			//as this could pollute history list.
 		}
-		public void AddToNewsHistoryList(InstrumentDefinitionClass Def)
+		public void AddToNewsHistoryList(InstrumentDefinitionClass def)
 		{
 			try
 			{
 				IL2DotNetLauncherPlugin[] plugins = GetExecutingPlugins("MAIN_WINDOW");
-				if (plugins == null || plugins.Length == 0 || Def is InstrumentDefinitionOTC)
+				if (plugins == null || plugins.Length == 0 || def is InstrumentDefinitionOTC)
 					return;
 
 				IHistoryListManager histUpdate = plugins[0] as IHistoryListManager;
 				HistoryList lvHist = histUpdate.GetHistoryList("News");
 				// Convert to HistoryItem class
 				HistoryItem hist;
-				InstrumentDefinitionClass tempDef = Def;
+				InstrumentDefinitionClass tempDef = def;
 				InstrumentDefinitionService idService = InstrumentDefinitionService.Instance;
-				string parent = L2.Business.SORLookupService.SORLookup.Instance.GetParent(Def.Symbol);
+				string parent = L2.Business.SORLookupService.SORLookup.Instance.GetParent(def.Symbol);
 				InstrumentDefinitionClass parentDef;
 				if (!String.IsNullOrEmpty(parent))
 				{
