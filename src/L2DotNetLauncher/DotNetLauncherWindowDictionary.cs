@@ -24,7 +24,7 @@ namespace L2DotNetLauncher
         private static readonly ILogger Logger = new Logger(typeof (DotNetLauncherWindowDictionary));
         private readonly Dictionary<Form, Point> _positionsOfControlsPriorToTidy;
         private readonly Dictionary<string, Point> _positionsOfLastControlClosed;
-        private readonly Dictionary<string, string> m_attachedTickChartForms = new Dictionary<string, string>(5);
+        private readonly Dictionary<string, string> _linkedIEList = new Dictionary<string, string>(5);
 
         private readonly string NEWS_KEY = "ReutersNews";
         private readonly string TICKCHART_KEY = "TickChart";
@@ -39,76 +39,75 @@ namespace L2DotNetLauncher
         private bool _layoutLoaded;
         private static DotNetLauncherWindowDictionary _instance;
 
-        private void AddSymbolToLinkedIEList(string symbol, string TCdataID)
+        private void AddSymbolToLinkedIEList(string symbol, string dataID)
         {
-            if(TCdataID.Contains(NEWS_KEY))
-                m_attachedTickChartForms.Add(symbol + NEWS_KEY, TCdataID);
-            else if(TCdataID.Contains(TICKCHART_KEY))
-                m_attachedTickChartForms.Add(symbol + TICKCHART_KEY, TCdataID);
+            if(dataID.Contains(NEWS_KEY))
+                _linkedIEList.Add(symbol + NEWS_KEY, dataID);
+            else if(dataID.Contains(TICKCHART_KEY))
+                _linkedIEList.Add(symbol + TICKCHART_KEY, dataID);
         }
         private void RemoveSymbolFromLinkedIEList(string symbol, string dataID)
         {
             if (dataID.Contains(NEWS_KEY))
             {
-                if (m_attachedTickChartForms.ContainsKey(symbol + NEWS_KEY))
-                    m_attachedTickChartForms.Remove(symbol + NEWS_KEY);
+                if (_linkedIEList.ContainsKey(symbol + NEWS_KEY))
+                    _linkedIEList.Remove(symbol + NEWS_KEY);
             }
-            else if (m_attachedTickChartForms.ContainsKey(symbol + TICKCHART_KEY))
+            else if (_linkedIEList.ContainsKey(symbol + TICKCHART_KEY))
             {
-                if (m_attachedTickChartForms.ContainsKey(symbol + TICKCHART_KEY))
-                    m_attachedTickChartForms.Remove(symbol + TICKCHART_KEY);
+                _linkedIEList.Remove(symbol + TICKCHART_KEY);
             }
         }
         private void RemoveAllSymbolsFromLinkedIEList(string symbol)
         {
-            if (m_attachedTickChartForms.ContainsKey(symbol + NEWS_KEY))
-                m_attachedTickChartForms.Remove(symbol + NEWS_KEY);
-            if (m_attachedTickChartForms.ContainsKey(symbol + TICKCHART_KEY))
-                m_attachedTickChartForms.Remove(symbol + TICKCHART_KEY);
+            if (_linkedIEList.ContainsKey(symbol + NEWS_KEY))
+                _linkedIEList.Remove(symbol + NEWS_KEY);
+            if (_linkedIEList.ContainsKey(symbol + TICKCHART_KEY))
+                _linkedIEList.Remove(symbol + TICKCHART_KEY);
         }
 
         private bool LinkedIEListContainsSymbol(string symbol)
         {
             return symbol == null ? false :
-                m_attachedTickChartForms.ContainsKey(symbol + NEWS_KEY) || m_attachedTickChartForms.ContainsKey(symbol + TICKCHART_KEY);
+                _linkedIEList.ContainsKey(symbol + NEWS_KEY) || _linkedIEList.ContainsKey(symbol + TICKCHART_KEY);
         }
         private bool SymbolHasAttachedNews(string symbol)
         {
-            return symbol == null ? false : m_attachedTickChartForms.ContainsKey(symbol + NEWS_KEY);
+            return symbol == null ? false : _linkedIEList.ContainsKey(symbol + NEWS_KEY);
         }
         private bool SymbolHasAttachedTickChart(string symbol)
         {
-            return symbol == null ? false : m_attachedTickChartForms.ContainsKey(symbol + TICKCHART_KEY);
+            return symbol == null ? false : _linkedIEList.ContainsKey(symbol + TICKCHART_KEY);
         }
         private bool LinkedIEListContainsSymbol(string symbol, string dataID)
         {
             return (symbol == null || symbol == string.Empty) ? false :
-                dataID.Contains(NEWS_KEY) ? m_attachedTickChartForms.ContainsKey(symbol + NEWS_KEY) :
-                m_attachedTickChartForms.ContainsKey(symbol + TICKCHART_KEY);
+                dataID.Contains(NEWS_KEY) ? _linkedIEList.ContainsKey(symbol + NEWS_KEY) :
+                _linkedIEList.ContainsKey(symbol + TICKCHART_KEY);
         }
         private string[] GetDataIDsOfLinkedIEControlsFromSymbol(string symbol)
         {
             string[] strs = new string[2];
-            if (m_attachedTickChartForms.ContainsKey(symbol + NEWS_KEY))
+            if (_linkedIEList.ContainsKey(symbol + NEWS_KEY))
             {
-                strs[0] = m_attachedTickChartForms[symbol + NEWS_KEY];
+                strs[0] = _linkedIEList[symbol + NEWS_KEY];
             }
-            if (m_attachedTickChartForms.ContainsKey(symbol + TICKCHART_KEY))
+            if (_linkedIEList.ContainsKey(symbol + TICKCHART_KEY))
             {
-                strs[1] = m_attachedTickChartForms[symbol + TICKCHART_KEY];
+                strs[1] = _linkedIEList[symbol + TICKCHART_KEY];
             }
 
             return strs;
         }
         private string GetDataIDOfLinkedIEControlFromSymbol(string symbol, string dataID)
         {
-            if (dataID.Contains(NEWS_KEY) && m_attachedTickChartForms.ContainsKey(symbol + NEWS_KEY))
+            if (dataID.Contains(NEWS_KEY) && _linkedIEList.ContainsKey(symbol + NEWS_KEY))
             {
-                return m_attachedTickChartForms[symbol + NEWS_KEY];
+                return _linkedIEList[symbol + NEWS_KEY];
             }
-            else if (!dataID.Contains(NEWS_KEY) && m_attachedTickChartForms.ContainsKey(symbol + TICKCHART_KEY))
+            else if (!dataID.Contains(NEWS_KEY) && _linkedIEList.ContainsKey(symbol + TICKCHART_KEY))
             {
-                return m_attachedTickChartForms[symbol + TICKCHART_KEY];
+                return _linkedIEList[symbol + TICKCHART_KEY];
             }
             else
                 return string.Empty;
@@ -129,20 +128,20 @@ namespace L2DotNetLauncher
 
                 if (LinkedIEListContainsSymbol(oldSymbol))
                 {
-                    foreach (string DataIDOfControlForSymbol in dataIDsOfControlsForSymbol)
+                    foreach (string dataIDOfControlForSymbol in dataIDsOfControlsForSymbol)
                     {
-                        if (DataIDOfControlForSymbol == null)
+                        if (dataIDOfControlForSymbol == null)
                             continue;
-                        if ((DataIDOfControlForSymbol.Contains(NEWS_KEY) && plugin.DataID.Contains(NEWS_KEY))
-                            || (DataIDOfControlForSymbol.Contains(TICKCHART_KEY) && plugin.DataID.Contains(TICKCHART_KEY))
-                            || (plugin.DataID == string.Empty && dataId == null && DataIDOfControlForSymbol.Contains(TICKCHART_KEY)))
+                        if ((dataIDOfControlForSymbol.Contains(NEWS_KEY) && plugin.DataID.Contains(NEWS_KEY))
+                            || (dataIDOfControlForSymbol.Contains(TICKCHART_KEY) && plugin.DataID.Contains(TICKCHART_KEY))
+                            || (plugin.DataID == string.Empty && dataId == null && dataIDOfControlForSymbol.Contains(TICKCHART_KEY)))
                         {
-                            RemoveSymbolFromLinkedIEList(oldSymbol, DataIDOfControlForSymbol);
+                            RemoveSymbolFromLinkedIEList(oldSymbol, dataIDOfControlForSymbol);
                             if(dataId == null)
-                                AddSymbolToLinkedIEList(symbol, DataIDOfControlForSymbol);
+                                AddSymbolToLinkedIEList(symbol, dataIDOfControlForSymbol);
                             else
                                 AddSymbolToLinkedIEList(symbol, plugin.DataID);
-                            ExecutingComponentEntry linkedExecutingComponentEntry = componentEntry.Instances[DataIDOfControlForSymbol];
+                            ExecutingComponentEntry linkedExecutingComponentEntry = componentEntry.Instances[dataIDOfControlForSymbol];
                             if (linkedExecutingComponentEntry != null)
                             {
                                 type2Plugin = linkedExecutingComponentEntry.Handle as L2.GeneralFunctionLibrary.Launcher.IL2DotNetLauncherPlugin2;
@@ -449,16 +448,16 @@ namespace L2DotNetLauncher
             ComponentEntry entry = ComponentEntryDB.Instance[existingComponentID];
             if (entry == null)
                 return;
-            foreach (ExecutingComponentEntry existingID in entry.Instances)
+            foreach (ExecutingComponentEntry existingEntry in entry.Instances)
             {
-                if (existingID.Handle.DataID == existingDataID)
+                if (existingEntry.Handle.DataID == existingDataID)
                 {
                     if (_launcher != null)
                     {
-                        if (SymbolHasAttachedTickChart(existingID.LaunchDetails))
-                            _launcher.LaunchTickChartAttachedMode(existingID.LaunchDetails, newLaunchDetails, Point.Empty, Size.Empty);
+                        if (SymbolHasAttachedTickChart(existingEntry.LaunchDetails))
+                            _launcher.LaunchTickChartAttachedMode(existingEntry.LaunchDetails, newLaunchDetails, Point.Empty, Size.Empty);
                     }
-                    existingID.LaunchDetails = newLaunchDetails;
+                    existingEntry.LaunchDetails = newLaunchDetails;
                     break;
                 }
             }
@@ -552,12 +551,12 @@ namespace L2DotNetLauncher
             }
 
             plugin.PluginClosed += OnPluginClosed;
-            string persistentOjbData = ((IL2GroupablePluginCtrl)innerControl).PParams.Parameters;
+            string persistentObjData = ((IL2GroupablePluginCtrl)innerControl).PParams.Parameters;
             if (!string.IsNullOrEmpty(ce.AdditionalParameters))
             {
-                persistentOjbData = persistentOjbData.Replace(ce.AdditionalParameters, string.Empty);
+                persistentObjData = persistentObjData.Replace(ce.AdditionalParameters, string.Empty);
             }
-            ce.Instances.Add(persistentOjbData, plugin);
+            ce.Instances.Add(persistentObjData, plugin);
             var form = plugin as Form;
             if (form != null)
             {
@@ -1002,9 +1001,9 @@ namespace L2DotNetLauncher
                 if (exEntry != null && exEntry.LaunchDetails != null && LinkedIEListContainsSymbol(exEntry.LaunchDetails))
                 {
                     string[] dataIDsOfControlsForSymbol = GetDataIDsOfLinkedIEControlsFromSymbol(exEntry.LaunchDetails);
-                    foreach(string DataIDOfControlForSymbol in dataIDsOfControlsForSymbol)
+                    foreach(string dataIDOfControlForSymbol in dataIDsOfControlsForSymbol)
                     {
-                        ExecutingComponentEntry linkedExecutingComponentEntry = ComponentEntryDB.Instance["CHROMIUM_CTRL"].Instances[DataIDOfControlForSymbol];
+                        ExecutingComponentEntry linkedExecutingComponentEntry = ComponentEntryDB.Instance["CHROMIUM_CTRL"].Instances[dataIDOfControlForSymbol];
                         if (linkedExecutingComponentEntry != null)
                             CloseWindowAndRemoveEntry(linkedExecutingComponentEntry.Handle, string.Empty);
                     }
@@ -1036,9 +1035,8 @@ namespace L2DotNetLauncher
                     while (_triggerRecs.Count == _triggerRequests.Count
                            && _triggerRecs.Count > 0)
                     {
-                        Form theForm =
-                            CreateContainerAtRectangle(_triggerRecs.Dequeue(), "TRIGGER2",
-                                                       _triggerRequests.Dequeue()) as Form;
+                        CreateContainerAtRectangle(_triggerRecs.Dequeue(), "TRIGGER2",
+                                                   _triggerRequests.Dequeue());
                     }
                 });
         }
@@ -1057,13 +1055,13 @@ namespace L2DotNetLauncher
 
         private void MigrateLayoutSettings()
         {
-            string tempFileName = string.Empty;
+            string oldFileName = string.Empty;
             try
             {
-                tempFileName = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + LayoutFileName;
+                oldFileName = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + LayoutFileName;
                 var xmlDoc = new XmlDocument();
                 xmlDoc.XmlResolver = null;
-                using (var fileReader = new GZipStream(new FileStream(tempFileName, FileMode.Open), CompressionMode.Decompress))
+                using (var fileReader = new GZipStream(new FileStream(oldFileName, FileMode.Open), CompressionMode.Decompress))
                 {
                     xmlDoc.Load(fileReader);
                 }
@@ -1099,7 +1097,7 @@ namespace L2DotNetLauncher
             }
             finally
             {
-                File.Delete(tempFileName);
+                File.Delete(oldFileName);
             }
 
             SaveLayout(LayoutNode.DEFAULT_LAYOUT_NAME);
@@ -1141,7 +1139,7 @@ namespace L2DotNetLauncher
                         bool tickChartUseLightTheme = false;
                         if(bool.TryParse(CentralConfigOptionRepository.Instance.GetOption("GENERAL_TICKCHART_USE_LIGHT_THEME"), out tickChartUseLightTheme))
                         {
-                            if(tickChartUseLightTheme == true)
+                            if(tickChartUseLightTheme)
                             {
                                 continue;
                             }
