@@ -283,12 +283,12 @@ namespace L2DotNetLauncher
 
                 if (y + form.Height > workingArea.Height)
                 {
-                    y = workingArea.Top + TopSpaceForContainer;
+                    y = TopSpaceForContainer;
                     x += form.Width;
                 }
                 if (x + form.Width > workingArea.Width)
                 {
-                    x = workingArea.Left;
+                    x = 0;
                 }
 
                 _positionsOfControlsPriorToTidy[form] = new Point(form.Left, form.Top);
@@ -858,7 +858,10 @@ namespace L2DotNetLauncher
             {
                 // Let's show it!
                 CreateContainer(storedInstrument.Symbol, x);
-                instrumentCache.Remove(x);
+                lock (instrumentCacheLock)
+                {
+                    instrumentCache.Remove(x);
+                }
             }
         }
 
@@ -990,6 +993,8 @@ namespace L2DotNetLauncher
                 }
 
                 ExecutingComponentEntry exEntry = ComponentEntryDB.Instance.FindExecutingComponent(thePlugin);
+                if (exEntry == null)
+                    return;
 
                 if(thePlugin.Location.X<0 || thePlugin.Location.Y<0)
                 {
