@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Linq;
 
 namespace L2.GeneralFunctionLibrary.Launcher
 {
@@ -112,7 +113,8 @@ namespace L2.GeneralFunctionLibrary.Launcher
 					return;
 				_plugins.Remove(plugin);
 				foreach (string name in names)
-					_values.Remove(name);
+					if (!_plugins.Values.Any(other => other.Contains(name)))
+						_values.Remove(name);
 			}
 		}
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Xml;
 using L2.GeneralFunctionLibrary.Layout;
 
@@ -58,8 +59,10 @@ namespace L2.GeneralFunctionLibrary.ConfigDatabase
 			var nodes = new List<LayoutNode>();
 			lock (_syncRoot)
 			{
-				foreach (XmlElement w in Load().DocumentElement.SelectNodes("Layout[@Name='" + name + "']/Window"))
+				foreach (XmlElement w in Load().DocumentElement.SelectNodes("Layout/Window"))
 				{
+					if (((XmlElement)w.ParentNode).GetAttribute("Name") != name)
+						continue;
 					nodes.Add(new LayoutNode(w.GetAttribute("Name"), w.GetAttribute("OnTop") == "true", w.InnerText,
 						new Rectangle(int.Parse(w.GetAttribute("X")), int.Parse(w.GetAttribute("Y")),
 							int.Parse(w.GetAttribute("Width")), int.Parse(w.GetAttribute("Height")))));
@@ -73,8 +76,9 @@ namespace L2.GeneralFunctionLibrary.ConfigDatabase
 			lock (_syncRoot)
 			{
 				XmlDocument doc = Load();
-				foreach (XmlNode old in doc.DocumentElement.SelectNodes("Layout[@Name='" + name + "']"))
-					doc.DocumentElement.RemoveChild(old);
+				foreach (XmlElement old in doc.DocumentElement.SelectNodes("Layout").Cast<XmlElement>().ToList())
+					if (old.GetAttribute("Name") == name)
+						doc.DocumentElement.RemoveChild(old);
 				XmlElement layout = doc.CreateElement("Layout");
 				layout.SetAttribute("Name", name);
 				foreach (LayoutNode node in nodes)

@@ -40,6 +40,8 @@ namespace L2DotNetLauncher.Tests
 			Assert.Equal(new object[] { node.WindowName, node.OnTop, node.Parameters, node.Bounds },
 				new object[] { read.WindowName, read.OnTop, read.Parameters, read.Bounds });
 			Assert.Empty(ConfigDatabaseLegacy.Instance.GetLayoutNodes("nosuch"));
+			ConfigDatabaseLegacy.Instance.UpdateLayout("Bob's", new List<LayoutNode> { node });
+			Assert.Single(ConfigDatabaseLegacy.Instance.GetLayoutNodes("Bob's"));
 		}
 
 		[Fact]

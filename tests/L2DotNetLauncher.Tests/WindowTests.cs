@@ -140,6 +140,13 @@ namespace L2DotNetLauncher.Tests
 			Assert.Equal("blue", CentralConfigOptionRepository.Instance.GetOption("COLOUR"));
 			_app.Launcher.UnRegisterPluginDirect(plugin);
 			Assert.Null(CentralConfigOptionRepository.Instance.GetOption("COLOUR"));
+			var other = new Options();
+			other.ConfigurationOptions.AddConfigOption("COLOUR", "red", null);
+			_app.Launcher.RegisterPluginDirect(plugin);
+			_app.Launcher.RegisterPluginDirect(other);
+			_app.Launcher.UnRegisterPluginDirect(plugin);
+			Assert.Equal("blue", CentralConfigOptionRepository.Instance.GetOption("COLOUR"));
+			_app.Launcher.UnRegisterPluginDirect(other);
 			Assert.Equal("LastSelectedVenue", _app.Launcher.ConfigurationOptions.Options.Single().Name);
 
 			Func<string, string, string> venue = (symbol, over) =>
