@@ -1003,7 +1003,7 @@ namespace L2DotNetLauncher
                 else
                     _positionsOfLastControlClosed[exEntry.Type] = thePlugin.Location;
 
-                if (exEntry != null && exEntry.LaunchDetails != null && LinkedIEListContainsSymbol(exEntry.LaunchDetails))
+                if (exEntry.LaunchDetails != null && LinkedIEListContainsSymbol(exEntry.LaunchDetails))
                 {
                     string[] dataIDsOfControlsForSymbol = GetDataIDsOfLinkedIEControlsFromSymbol(exEntry.LaunchDetails);
                     foreach(string dataIDOfControlForSymbol in dataIDsOfControlsForSymbol)
