@@ -20,7 +20,8 @@ namespace L2.Stubs
 {
 	public class ComponentScreen : Form, IL2DotNetLauncherPlugin2, IL2DynamicUpdateSubscriber, IL2ComponentType
 	{
-		private readonly TextBox _view = new TextBox { Multiline = true, ReadOnly = true, Dock = DockStyle.Fill };
+		// A label, as Mono's X11 driver keeps one caret for all GUI threads and the trade book's screens run on their own.
+		private readonly Label _view = new Label { Dock = DockStyle.Fill };
 		private PluginParameters _pluginParam;
 		private string _componentType;
 
@@ -75,7 +76,7 @@ namespace L2.Stubs
 		public void OnInstrumentVersionChanged()
 		{
 			NewerVersionsSeen++;
-			_view.AppendText(Environment.NewLine + "A newer version of the instrument has arrived.");
+			_view.Text += Environment.NewLine + "A newer version of the instrument has arrived.";
 		}
 
 		// A definition by its symbol, an order by symbol and direction, a list element by element.

@@ -10,6 +10,8 @@ namespace L2DotNetLauncher
 		[STAThread]
 		public static void Main()
 		{
+			// Mono's X11 driver shares its input-method state between the GUI threads without a guard; the trade book has a thread of its own.
+			Environment.SetEnvironmentVariable("MONO_WINFORMS_XIM_STYLE", "disabled");
 			Form parentForm = new Form();
 			IntPtr handle = parentForm.Handle;
 			DotNetLauncher launcher = new DotNetLauncher(parentForm);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -41,6 +42,8 @@ namespace L2DotNetLauncher.Tests
 			_main.SetApartmentState(ApartmentState.STA);
 			_main.Start();
 			WaitFor(() => IndicesManager.IndicesDownloadedEventRaised);
+			// Mono's X11 driver keeps one mouse-hover timer for all GUI threads, so the pointer waits in a corner that no screen covers.
+			OnUi(() => Cursor.Position = new Point(Screen.PrimaryScreen.Bounds.Right - 1, Screen.PrimaryScreen.Bounds.Bottom - 1));
 		}
 
 		// A start in an application domain of its own starts the program afresh, as the next start would.
